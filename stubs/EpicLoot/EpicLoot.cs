@@ -46,6 +46,12 @@ namespace EpicLoot
             Logger.LogInfo($"Epic Loot: {MagicItemEffectDefinitions.AllDefinitions.Count} effects, {UniqueLegendaryHelper.AllSets.Count} sets.");
         }
 
+        // Removing the mod removes its patches, so a later start does not apply them twice.
+        private void OnDestroy()
+        {
+            new Harmony(PluginId).UnpatchAll(PluginId);
+        }
+
         // The mod's English texts, read from its embedded localization and handed to the game.
         private static void LoadEnglish()
         {

@@ -50,6 +50,10 @@ namespace UnityEngine
                 Time.realtimeSinceStartup += deltaTime;
                 Time.time += Time.deltaTime;
 
+                // The layout pass of the last frame's drawing, so this frame's scripts measure laid-out rects.
+                foreach (var grid in Object.All<UI.GridLayoutGroup>(false))
+                    if (grid.isActiveAndEnabled) grid.Arrange();
+
                 var now = Ticking.ToArray();
                 foreach (var mb in now)
                     if (mb.live && !mb.started)

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's UnityEngine.UI, written for this project. UI is plain data, with no
-// renderer and no layout pass: graphics hold their values; a Button's click calls onClick; a Toggle's
+// renderer and only the grid's layout pass: graphics hold their values; a Button's click calls onClick; a Toggle's
 // isOn fires onValueChanged when it changes; a TMP_InputField's text fires onValueChanged.
-// Scroll and layout components only hold their settings.
+// Scroll and the other layout components only hold their settings.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -181,6 +181,32 @@ namespace UnityEngine.UI
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
+
+        // The layout pass (see Frames.Step): the active children that take part go into cells of
+        // cellSize, left to right and then down from the top-left corner.
+        internal void Arrange()
+        {
+            var kids = new System.Collections.Generic.List<RectTransform>();
+            foreach (Transform t in transform)
+            {
+                var element = t.GetComponent<LayoutElement>();
+                if (t is RectTransform r && t.gameObject.activeSelf && (element == null || !element.ignoreLayout)) kids.Add(r);
+            }
+            if (kids.Count == 0) return;
+            float width = ((RectTransform)transform).rect.width;
+            int columns = constraint == Constraint.FixedColumnCount ? constraintCount
+                : constraint == Constraint.FixedRowCount ? Mathf.CeilToInt(kids.Count / (float)Mathf.Max(1, constraintCount))
+                : Mathf.FloorToInt((width + spacing.x) / (cellSize.x + spacing.x));
+            columns = Mathf.Max(1, columns);
+            for (int i = 0; i < kids.Count; i++)
+            {
+                var kid = kids[i];
+                kid.anchorMin = kid.anchorMax = new Vector2(0f, 1f);
+                kid.sizeDelta = cellSize;
+                kid.anchoredPosition = new Vector2((i % columns) * (cellSize.x + spacing.x) + cellSize.x * kid.pivot.x,
+                    -(i / columns) * (cellSize.y + spacing.y) - cellSize.y * (1f - kid.pivot.y));
+            }
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
