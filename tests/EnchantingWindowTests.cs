@@ -188,8 +188,6 @@ namespace Tests
         {
             Bundle.Boot();
             Carrying();
-            // The spacing pass runs twice a second of game time; the test's clock starts again at 0.
-            typeof(EnchantingLayout.Plugin).GetField("_nextSpacing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
             var ui = OpenTable();
 
             Assert.NotNull(ui.Root.transform.Find("FentetorEnchantingLayout"));

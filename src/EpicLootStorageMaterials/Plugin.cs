@@ -84,6 +84,7 @@ namespace EpicLootStorageMaterials
             harmony.PatchAll(typeof(ContainerRegistry));
             foreach (var c in FindObjectsByType<Container>(FindObjectsSortMode.None)) Containers.Add(c);
             harmony.PatchAll(typeof(SacrificePatch));
+            harmony.PatchAll(typeof(IdentifyCheckPatch));
             harmony.PatchAll(typeof(FeatureValuePatch));
             PatchPayment(harmony);
             harmony.PatchAll(typeof(ChestToggleUi));

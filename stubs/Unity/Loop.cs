@@ -90,8 +90,7 @@ namespace UnityEngine
             Object.Live.Clear();
             Object.Doomed.Clear();
             Ticking.Clear();
-            Time.frameCount = 0;
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = 0f;
+            // The clock and frame count keep running, as in the game, where they never go back.
             Time.timeScale = 1f;
         }
     }

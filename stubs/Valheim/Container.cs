@@ -41,9 +41,15 @@ public class Container : MonoBehaviour
         return m_nview == null || m_nview.IsOwner();
     }
 
-    // A public chest is open to all; a private one only to the player who built it.
+    // A public chest is open to all; a private one only to the player who built it. Inside an
+    // active ward, only to the players that ward permits.
     public bool CheckAccess(long playerID)
     {
+        foreach (PrivateArea area in PrivateArea.m_allAreas)
+        {
+            if (area != null && area.IsEnabled() && Vector3.Distance(area.transform.position, transform.position) <= area.m_radius
+                && !area.IsPermitted(playerID)) return false;
+        }
         if (m_privacy == PrivacySetting.Public) return true;
         if (m_piece == null) m_piece = GetComponentInParent<Piece>();
         return m_piece != null && m_piece.GetCreator() == playerID;
