@@ -47,7 +47,6 @@ namespace BepInEx
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string TypeName { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -71,35 +70,20 @@ namespace BepInEx
         }
     }
 
-    public interface IInputSystem
-    {
-        bool GetKey(KeyCode key);
-        bool GetKeyDown(KeyCode key);
-        bool GetKeyUp(KeyCode key);
-    }
-
     /// <summary>
-    /// Keys are pressed by the host or a test with Press and Release; a key pressed before a frame
-    /// is "down" during that frame only, and held until released.
+    /// Keys are pressed by the host or a test with Press; a key pressed before a frame is "down"
+    /// during that frame only.
     /// </summary>
     public static class UnityInput
     {
         public static KeyInput Current { get; } = new KeyInput();
 
-        public class KeyInput : IInputSystem
+        public class KeyInput
         {
             readonly Dictionary<KeyCode, int> _down = new Dictionary<KeyCode, int>();
-            readonly Dictionary<KeyCode, int> _up = new Dictionary<KeyCode, int>();
 
             public void Press(KeyCode key) => _down[key] = Time.frameCount + 1;
-            public void Release(KeyCode key)
-            {
-                if (_down.Remove(key)) _up[key] = Time.frameCount + 1;
-            }
-
-            public bool GetKey(KeyCode key) => _down.TryGetValue(key, out var frame) && frame <= Time.frameCount;
             public bool GetKeyDown(KeyCode key) => _down.TryGetValue(key, out var frame) && frame == Time.frameCount;
-            public bool GetKeyUp(KeyCode key) => _up.TryGetValue(key, out var frame) && frame == Time.frameCount;
         }
     }
 }

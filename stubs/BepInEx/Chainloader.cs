@@ -15,23 +15,20 @@ namespace BepInEx.Bootstrap
         static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
 
         public static void Start(params Assembly[] assemblies)
         {
             PluginInfos.Clear();
-            var found = assemblies.SelectMany(a => a.GetTypes())
+            var types = assemblies.SelectMany(a => a.GetTypes())
                 .Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
-                .Select(t => new PluginInfo
+                .ToDictionary(t => t.FullName);
+            var found = types.Values.Select(t => new PluginInfo
                 {
                     Metadata = t.GetCustomAttribute<BepInPlugin>(),
                     Dependencies = t.GetCustomAttributes<BepInDependency>().ToList(),
                     TypeName = t.FullName,
-                    Location = t.Assembly.Location,
                 })
                 .ToDictionary(p => p.Metadata.GUID);
-            var types = assemblies.SelectMany(a => a.GetTypes()).Where(t => found.Values.Any(p => p.TypeName == t.FullName))
-                .ToDictionary(t => t.FullName);
             Log.LogInfo($"{found.Count} plugins to load");
 
             // Depth-first: each plug-in's dependencies that are present are loaded before it.
@@ -46,7 +43,7 @@ namespace BepInEx.Bootstrap
             }
             foreach (var plugin in found.Values.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal)) Visit(plugin);
 
-            ManagerObject = new GameObject("BepInEx_Manager");
+            var manager = new GameObject("BepInEx_Manager");
             foreach (var plugin in order)
             {
                 var missing = plugin.Dependencies
@@ -62,7 +59,7 @@ namespace BepInEx.Bootstrap
                 PluginInfos[plugin.Metadata.GUID] = plugin;
                 try
                 {
-                    plugin.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(types[plugin.TypeName]);
+                    plugin.Instance = (BaseUnityPlugin)manager.AddComponent(types[plugin.TypeName]);
                 }
                 catch (Exception e)
                 {

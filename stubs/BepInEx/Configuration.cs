@@ -150,7 +150,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin _owner;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -177,10 +176,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            if (SaveOnConfigSet) Save();
-        }
+        internal void OnSettingChanged(ConfigEntryBase entry) => Save();
 
         /// <summary>
         /// Reads the file again: bound settings take its values, the rest wait for their Bind.

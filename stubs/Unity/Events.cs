@@ -14,8 +14,6 @@ namespace UnityEngine.Events
     {
         internal List<Delegate> calls = new List<Delegate>();
 
-        public void RemoveAllListeners() => calls.Clear();
-
         // An instantiated copy gets its own event with the same listeners.
         internal UnityEventBase Copy()
         {
@@ -92,9 +90,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        readonly EventSystem system;
-        public BaseEventData(EventSystem eventSystem) => system = eventSystem;
-        public GameObject selectedObject => system != null ? system.currentSelectedGameObject : null;
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -105,7 +101,6 @@ namespace UnityEngine.EventSystems
 
         public Vector2 position { get; set; }
         public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
     }
 
     public interface IEventSystemHandler { }

@@ -38,7 +38,6 @@ namespace UnityEngine
         internal virtual string GetName() => _name;
         internal virtual void SetName(string value) => _name = value ?? "";
 
-        public int GetInstanceID() => id;
         internal Object Clone() => (Object)MemberwiseClone();
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => id;

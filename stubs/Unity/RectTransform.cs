@@ -123,8 +123,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
         float _z;
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
@@ -198,12 +196,6 @@ namespace UnityEngine
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
             fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var span = Span();
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size - span.x, sizeDelta.y) : new Vector2(sizeDelta.x, size - span.y);
         }
     }
 }

@@ -45,11 +45,7 @@ public class Container : MonoBehaviour
     // active ward, only to the players that ward permits.
     public bool CheckAccess(long playerID)
     {
-        foreach (PrivateArea area in PrivateArea.m_allAreas)
-        {
-            if (area != null && area.IsEnabled() && Vector3.Distance(area.transform.position, transform.position) <= area.m_radius
-                && !area.IsPermitted(playerID)) return false;
-        }
+        if (!PrivateArea.Permits(transform.position, 0f, playerID)) return false;
         if (m_privacy == PrivacySetting.Public) return true;
         if (m_piece == null) m_piece = GetComponentInParent<Piece>();
         return m_piece != null && m_piece.GetCreator() == playerID;
@@ -100,9 +96,12 @@ public class PrivateArea : MonoBehaviour
     }
 
     // Whether the local player may act at point: every active ward that reaches it must permit them.
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) =>
+        Permits(point, radius, Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L);
+
+    // No active ward covering the point (within radius) shuts the player out.
+    internal static bool Permits(Vector3 point, float radius, long playerID)
     {
-        long playerID = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
         foreach (PrivateArea area in m_allAreas)
         {
             if (area == null || !area.IsEnabled()) continue;

@@ -64,7 +64,6 @@ public class UIGroupHandler : MonoBehaviour
 
 public class UIGamePad : MonoBehaviour
 {
-    public string m_zinputKey = "";
 }
 
 public class UITooltip : MonoBehaviour

@@ -22,17 +22,11 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
 
     // The live list, as in the game: removing while walking it needs a copy.
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    public int NrOfItems() => m_inventory.Count;
-
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 

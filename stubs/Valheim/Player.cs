@@ -24,13 +24,6 @@ public class Character : MonoBehaviour
 
     public bool IsBoss() => m_boss;
 
-    public float GetHealth() => m_health;
-
-    public void SetHealth(float health)
-    {
-        m_health = Mathf.Max(0f, health);
-    }
-
     public virtual bool IsDead() => m_health <= 0f;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -161,15 +154,7 @@ public class Player : Humanoid
 
     public long GetPlayerID() => m_playerID;
 
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_playerID = playerID;
-        m_name = name;
-    }
-
     public bool IsTeleporting() => m_teleporting;
-
-    public float GetEitr() => m_eitr;
 
     public float GetMaxEitr() => m_maxEitr;
 

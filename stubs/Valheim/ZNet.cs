@@ -50,7 +50,6 @@ public class ZDO
 
     public ZDOID m_uid;
     private long m_owner;
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
     public ZDO()
     {
@@ -58,25 +57,12 @@ public class ZDO
         m_owner = ZNet.GetUID();
     }
 
-    public long GetOwner() => m_owner;
-
     public void SetOwner(long uid)
     {
         m_owner = uid;
     }
 
     public bool IsOwner() => m_owner == ZNet.GetUID();
-
-    public void Set(string name, object value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(int hash, object value) => m_values[hash] = value;
-
-    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object value) && value is T typed ? typed : defaultValue;
-
-    public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => Get(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
 }
 
 public class ZNetView : MonoBehaviour
@@ -89,8 +75,6 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
-
-    public bool IsValid() => m_zdo != null;
 
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 }
@@ -116,7 +100,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
