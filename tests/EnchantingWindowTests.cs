@@ -205,6 +205,8 @@ namespace Tests
                 Assert.Equal(0f, tabs[i].Find("Text").GetComponent<CanvasGroup>().alpha);
             }
 
+            // The Sacrifice screen is checked twice a second: wait past one check.
+            Frames.Step(31);
             var sacrifice = ui.Panels[0].transform;
             var card = Box(sacrifice.Find("FeatureStatusSmaller"));
             var bar = Box(sacrifice.Find("ProgressBar"));

@@ -195,9 +195,11 @@ namespace Tests
         public void SocketShortcutFindsWornGear()
         {
             Bundle.Boot();
+            ShardUI.Close();
+            World.Player();
             var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
             gui.m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
-            gui.m_playerGrid.m_inventory = new Inventory("Inventory", null, 8, 4);
+            gui.Show(null);
             var panel = new GameObject("EquipmentPanel");
             panel.transform.position = new Vector3(1000f, 500f, 0f);
             var grid = panel.AddComponent<InventoryGrid>();
@@ -213,24 +215,20 @@ namespace Tests
             ZInput.pointerPosition = new Vector3(1000f + 70f + 10f, 490f, 0f);
             UnityInput.Current.Press(KeyCode.Mouse2);
             Frames.Step();
-            Assert.True(SocketOverlayInput.TryGetPressTarget(gui, out var item, out var gamepad));
-            Assert.Same(chest, item);
-            Assert.False(gamepad);
+            Assert.True(ShardUI.IsOpenFor(chest));
 
             grid.m_uiGroup.IsActive = true;
             grid.m_selected = new Vector2i(0, 0);
             UnityInput.Current.Press(KeyCode.JoystickButton3);
             Frames.Step();
-            Assert.True(SocketOverlayInput.TryGetPressTarget(gui, out item, out gamepad));
-            Assert.Same(helmet, item);
-            Assert.True(gamepad);
+            Assert.True(ShardUI.IsOpenFor(helmet));
 
+            ShardUI.Close();
             panel.SetActive(false);
             UnityInput.Current.Press(KeyCode.Mouse2);
             Frames.Step();
-            SocketOverlayInput.TryGetPressTarget(gui, out item, out _);
             CDEV.EquipmentSlots.SlotPanel.Grid = null;
-            Assert.Null(item);
+            Assert.False(ShardUI.IsOpenFor(chest) || ShardUI.IsOpenFor(helmet));
         }
 
         static CharacterDrop Creature(string name, Vector3 at, params CharacterDrop.Drop[] drops)
@@ -279,6 +277,11 @@ namespace Tests
             // SecondChance: 10% x 10 always hits when missed; the set amount (2) multiplies.
             var boar = Creature("Boar", Vector3.zero, new CharacterDrop.Drop { m_prefab = trophy, m_chance = 0.1f, m_levelMultiplier = false });
             for (int i = 0; i < 5; i++) { Frames.Step(); Assert.Equal(2, Count(boar.GenerateDropList(), trophy)); }
+
+            // Two stars: 30% x 4 = 120%, which the game always drops (amount 1 x 4); the set amount multiplies.
+            var levelled = Creature("Boar", Vector3.zero, new CharacterDrop.Drop { m_prefab = trophy, m_chance = 0.3f });
+            levelled.GetComponent<Character>().SetLevel(3);
+            for (int i = 0; i < 5; i++) { Frames.Step(); Assert.Equal(8, Count(levelled.GenerateDropList(), trophy)); }
 
             // Star Level System's chance and amount per level: 1% x 10 (base) = 10%, x10 lucky; amount 2 x 1.5 = 3, x2.
             var sls = new ConfigFile(Path.Combine(dir, "sls.cfg"), false);

@@ -6,6 +6,7 @@ using EpicLoot.CraftingV2;
 using EpicLoot_UnityLib;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using ItemType = ItemDrop.ItemData.ItemType;
@@ -183,7 +184,7 @@ namespace Tests
         [Fact]
         public void RarityButtonSelectsThatRarityAndASecondClickDeselects()
         {
-            Start(() => Sword(ItemRarity.Rare), () => Sword(ItemRarity.Rare), () => Sword(ItemRarity.Magic));
+            var player = Start(() => Sword(ItemRarity.Rare), () => Sword(ItemRarity.Rare), () => Sword(ItemRarity.Magic));
             var ui = Panel<SacrificeUI>(Open(Table(Vector3.zero, 0), EnchantingFeature.Sacrifice));
 
             var panel = RarityPanel(ui);
@@ -204,6 +205,12 @@ namespace Tests
             Assert.False(RarityPanel(ui).gameObject.activeSelf);
             ui.SacrificeModeSelected();
             Assert.True(RarityPanel(ui).gameObject.activeSelf);
+
+            // A rarity click, then Sacrifice: the selected items go.
+            RarityButton(ui, ItemRarity.Rare).onClick.Invoke();
+            Frames.Step();
+            ui.MainButton.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Assert.Equal(ItemRarity.Magic, Assert.Single(player.GetInventory().GetAllItems(), i => i.IsMagic()).GetMagicItem().Rarity);
         }
 
         [Fact]

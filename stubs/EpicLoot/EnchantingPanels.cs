@@ -128,6 +128,12 @@ namespace EpicLoot_UnityLib
             if (AvailableItems != null) RefreshAvailableItems();
         }
 
+        // The main button is re-checked each frame, so a silent change of the selection shows too.
+        private void Update()
+        {
+            if (AvailableItems != null) OnSelectionChanged();
+        }
+
         public void RefreshAvailableItems()
         {
             var items = _identify ? EnchantingUIController.GetUnidentifiedItems() : EnchantingUIController.GetSacrificeItems(_category);

@@ -106,7 +106,7 @@ namespace EpicLoot.ShardStones
             return false;
         }
 
-        // On the inventory window's frame update, where the game has one.
+        // On the inventory window's frame update, where the game has one, while the window is shown.
         [HarmonyPatch]
         public static class SocketOverlayInput_InventoryGui_Update_Patch
         {
@@ -116,7 +116,7 @@ namespace EpicLoot.ShardStones
 
             private static void Postfix(InventoryGui __instance)
             {
-                if (TryGetPressTarget(__instance, out var item, out _) && item != null && item.IsSocketable()) ShardUI.Open(item);
+                if (InventoryGui.IsVisible() && TryGetPressTarget(__instance, out var item, out _) && item != null && item.IsSocketable()) ShardUI.Open(item);
             }
         }
     }

@@ -26,8 +26,8 @@ public class CharacterDrop : MonoBehaviour
         m_character = GetComponent<Character>();
     }
 
-    // Rolls each drop at its chance; the amount doubles per star when the drop scales with level,
-    // and a one-per-player drop gives one for each player.
+    // Rolls each drop at its chance; a drop that scales with level doubles its chance per star,
+    // and its amount too unless it is set not to, and a one-per-player drop gives one for each player.
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         List<KeyValuePair<GameObject, int>> result = new List<KeyValuePair<GameObject, int>>();
@@ -36,9 +36,10 @@ public class CharacterDrop : MonoBehaviour
         foreach (Drop drop in m_drops)
         {
             if (drop.m_prefab == null) continue;
-            if (drop.m_chance < 1f && Random.value >= drop.m_chance) continue;
+            int factor = drop.m_levelMultiplier ? 1 << Mathf.Clamp(level - 1, 0, 10) : 1;
+            if (drop.m_chance * factor < 1f && Random.value >= drop.m_chance * factor) continue;
             int amount = Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
-            if (drop.m_levelMultiplier && !drop.m_levelMultiplierNotAmount) amount *= 1 << Mathf.Clamp(level - 1, 0, 10);
+            if (!drop.m_levelMultiplierNotAmount) amount *= factor;
             if (drop.m_onePerPlayer) amount = Mathf.Max(1, Player.GetAllPlayers().Count);
             if (amount > 0) result.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
         }

@@ -31,6 +31,12 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = false;
     }
+
+    // The window's frame update: while shown, the player grid holds the local player's inventory.
+    private void Update()
+    {
+        if (m_visible && m_playerGrid != null && Player.m_localPlayer != null) m_playerGrid.m_inventory = Player.m_localPlayer.GetInventory();
+    }
 }
 
 public class InventoryGrid : MonoBehaviour
