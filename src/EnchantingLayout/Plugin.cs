@@ -45,6 +45,7 @@ namespace EnchantingLayout
         private static readonly List<Saved> Rects = new List<Saved>();
         private static readonly List<GameObject> Labels = new List<GameObject>();
         private static readonly List<CanvasGroup> Hidden = new List<CanvasGroup>();
+        private static readonly Dictionary<CanvasGroup, (float, bool, bool)> Dimmed = new Dictionary<CanvasGroup, (float, bool, bool)>();
         private static readonly List<Behaviour> Disabled = new List<Behaviour>();
 
         private sealed class Saved
@@ -455,14 +456,15 @@ namespace EnchantingLayout
                 // label's own text is never hidden.
                 if (t.transform.IsChildOf(label != null ? label : t.transform.parent) && label != null) continue;
 
-                // An existing CanvasGroup is reused. Only groups added here are recorded, so
-                // Restore destroys only those.
+                // An existing CanvasGroup is reused, and its first values are kept for Restore.
+                // Groups added here are recorded, so Restore destroys only those.
                 CanvasGroup group = t.GetComponent<CanvasGroup>();
                 if (group == null)
                 {
                     group = t.gameObject.AddComponent<CanvasGroup>();
                     Hidden.Add(group);
                 }
+                else if (!Hidden.Contains(group)) Dimmed.TryAdd(group, (group.alpha, group.blocksRaycasts, group.interactable));
                 group.alpha = 0f;
                 group.blocksRaycasts = false;
                 group.interactable = false;
@@ -524,12 +526,14 @@ namespace EnchantingLayout
             }
             foreach (GameObject label in Labels) if (label != null) UnityEngine.Object.Destroy(label);
             foreach (CanvasGroup group in Hidden) if (group != null) UnityEngine.Object.Destroy(group);
+            foreach (var d in Dimmed) if (d.Key != null) (d.Key.alpha, d.Key.blocksRaycasts, d.Key.interactable) = d.Value;
             // Re-enables only what Disable recorded.
             foreach (Behaviour b in Disabled) if (b != null) b.enabled = true;
 
             Rects.Clear();
             Labels.Clear();
             Hidden.Clear();
+            Dimmed.Clear();
             Disabled.Clear();
 
             if (_marker != null) UnityEngine.Object.Destroy(_marker);

@@ -59,7 +59,8 @@ public class Plugin : FentetorModule
 		_exclusive = requirements == null ? null : AccessTools.Field(requirements, "ExclusiveEffectTypes");
 		_runeColor = rune == null ? null : Enum.Parse(rune, "None");
 
-		var requirementMethod = requirements == null ? null : AccessTools.Method(requirements, "CheckRequirements", new Type[] { typeof(ItemDrop.ItemData), AccessTools.TypeByName("EpicLoot.MagicItem"), AccessTools.TypeByName("EpicLoot.RequirementFailure").MakeByRefType(), typeof(string).MakeByRefType(), typeof(string), typeof(bool), typeof(bool), typeof(bool), typeof(bool) });
+		var failure = AccessTools.TypeByName("EpicLoot.RequirementFailure");
+		var requirementMethod = requirements == null || failure == null ? null : AccessTools.Method(requirements, "CheckRequirements", new Type[] { typeof(ItemDrop.ItemData), AccessTools.TypeByName("EpicLoot.MagicItem"), failure.MakeByRefType(), typeof(string).MakeByRefType(), typeof(string), typeof(bool), typeof(bool), typeof(bool), typeof(bool) });
 
 		// Without these internals the patches can't work, so leave the game alone and say so.
 		if (_resolve == null || _exclusive == null || _runeColor == null || requirementMethod == null)
