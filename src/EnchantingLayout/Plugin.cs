@@ -225,7 +225,7 @@ namespace EnchantingLayout
             // Masker over fanene må av, og bildene som dekker første fane uten å romme panelet.
             for (Transform t = handler.transform; t != null && t != ui.Root.transform.parent; t = t.parent)
             {
-                foreach (RectMask2D rect_mask in t.GetComponents<RectMask2D>()) Disable(rect_mask);
+                foreach (RectMask2D rectMask in t.GetComponents<RectMask2D>()) Disable(rectMask);
                 foreach (Mask mask in t.GetComponents<Mask>())
                 {
                     if (!mask.enabled) continue;
@@ -236,8 +236,8 @@ namespace EnchantingLayout
                     if (visual != null) Disable(visual);
                 }
             }
-            Vector3[] tabs_box = Corners(tabs[0]);
-            Vector3[] panel_box = Corners(panel);
+            Vector3[] tabBox = Corners(tabs[0]);
+            Vector3[] panelBox = Corners(panel);
             foreach (Image image in ui.Root.GetComponentsInChildren<Image>(true))
             {
                 if (image == null || !image.enabled || image.gameObject == ui.Scrim || image.gameObject == ui.TabScrim
@@ -245,8 +245,8 @@ namespace EnchantingLayout
                 Vector3[] c = Corners(image.rectTransform);
                 // Skips images that do not overlap the first tab, and frame images that also hold
                 // the panel.
-                if (c[0].x >= tabs_box[2].x || c[2].x <= tabs_box[0].x || c[0].y >= tabs_box[2].y || c[2].y <= tabs_box[0].y
-                    || Holds(c, panel_box)) continue;
+                if (c[0].x >= tabBox[2].x || c[2].x <= tabBox[0].x || c[0].y >= tabBox[2].y || c[2].y <= tabBox[0].y
+                    || Holds(c, panelBox)) continue;
                 Disable(image);
             }
 
@@ -272,22 +272,22 @@ namespace EnchantingLayout
         private static RectTransform Frame(EnchantingTableUI ui, RectTransform tab, RectTransform panel)
         {
             RectTransform best = null;
-            float best_area = float.MaxValue;
-            Vector3[] tab_box = Corners(tab);
-            Vector3[] panel_box = Corners(panel);
+            float bestArea = float.MaxValue;
+            Vector3[] tabBox = Corners(tab);
+            Vector3[] panelBox = Corners(panel);
             foreach (Image image in ui.Root.GetComponentsInChildren<Image>(true))
             {
                 if (image == null || image.gameObject == ui.Scrim || image.gameObject == ui.TabScrim || image.sprite == null)
                     continue;
 
                 Vector3[] c = Corners(image.rectTransform);
-                if (!Holds(c, tab_box) || !Holds(c, panel_box)) continue;
+                if (!Holds(c, tabBox) || !Holds(c, panelBox)) continue;
 
                 float area = (c[2].x - c[0].x) * (c[2].y - c[0].y);
-                if (area >= best_area) continue;
+                if (area >= bestArea) continue;
 
                 best = image.rectTransform;
-                best_area = area;
+                bestArea = area;
             }
             return best;
         }
@@ -333,25 +333,25 @@ namespace EnchantingLayout
                 if (extra > 1f) Grow(frame, extra /Mathf.Max(0.0001f, frame.lossyScale.x));
             }
 
-            Vector3[] pcPos = Corners(panel);
+            Vector3[] panelCorners = Corners(panel);
             // NaN means Prepare never measured the gap, so tabs are left where they are.
             if (float.IsNaN(_leftGap)) return;
 
             float gap = _leftGap * Mathf.Max(0.0001f, panel.lossyScale.x);
             // These are column centre x values: the left column sits the measured gap left of the
             // panel, and the right column the same gap right of it.
-            float leftRight = pcPos[0].x - gap;
-            float rightRight = pcPos[2].x + gap;
+            float leftCentre = panelCorners[0].x - gap;
+            float rightCentre = panelCorners[2].x + gap;
 
             // Rounds up, so the left column takes the extra tab: 9 tabs give 5 left and 4 right.
             int perColumn = (tabs.Count + 1) / 2;
             Vector3[] first = Corners(tabs[0]);
             float height = first[2].y - first[0].y;
-            float topY = pcPos[2].y - height * 0.5f;
+            float topY = panelCorners[2].y - height * 0.5f;
             // Rows are spread so the first tab's top meets the panel top and the last row's bottom
             // meets the panel bottom. Panel height 500, tab height 50 and 5 rows give a step of
             // 112.5. A single row gives 0.
-            float stepY = perColumn > 1 ? (pcPos[2].y - pcPos[0].y - height) / (perColumn - 1) : 0f;
+            float stepY = perColumn > 1 ? (panelCorners[2].y - panelCorners[0].y - height) / (perColumn - 1) : 0f;
 
             for (int i = 0; i < tabs.Count; i++)
             {
@@ -363,7 +363,7 @@ namespace EnchantingLayout
 
                 Vector3[] cur = Corners(tab);
                 Vector3 center = new Vector3((cur[0].x + cur[2].x) * 0.5f, (cur[0].y + cur[2].y) * 0.5f, tab.position.z);
-                Vector3 target = new Vector3(right ? rightRight : leftRight, topY - row * stepY, center.z);
+                Vector3 target = new Vector3(right ? rightCentre : leftCentre, topY - row * stepY, center.z);
                 // Moves by the difference between centres, so the result does not depend on the
                 // tab's pivot or anchors.
                 tab.position += target - center;
@@ -388,55 +388,55 @@ namespace EnchantingLayout
             if (panel == null || !panel.gameObject.activeInHierarchy) return;
 
             RectTransform item = panel.Find("FeatureStatusSmaller") as RectTransform;
-            RectTransform anvend = panel.Find("SacrificeButton") as RectTransform;
+            RectTransform sacrificeButton = panel.Find("SacrificeButton") as RectTransform;
             RectTransform buttons = panel.Find("RarityButtons/Buttons") as RectTransform;
-            RectTransform search = panel.Find("Bonus") as RectTransform;
-            if (item == null || anvend == null || buttons == null) return;
+            RectTransform bonus = panel.Find("Bonus") as RectTransform;
+            if (item == null || sacrificeButton == null || buttons == null) return;
 
             // Underkanten til den laveste knappen i knapperaden, eller radens egen underkant uten knapper.
-            float buttons_bottom = buttons.GetComponentsInChildren<Button>(true)
+            float buttonsBottom = buttons.GetComponentsInChildren<Button>(true)
                 .Select(b => Corners((RectTransform)b.transform)[0].y)
                 .DefaultIfEmpty(Corners(buttons)[0].y).Min();
             // 5 local units of space, scaled to world height.
             float spare = 5f * panel.lossyScale.y;
 
             // Gjenstanden flyttes ned under knapperaden, med litt luft.
-            float item_move = buttons_bottom - spare - Corners(item)[2].y;
+            float move = buttonsBottom - spare - Corners(item)[2].y;
             // Negative means the item's top reaches above the buttons' bottom. The item is only
             // ever moved down, and small differences are ignored to avoid jitter.
-            if (item_move < -0.5f)
+            if (move < -0.5f)
             {
                 Keep(item);
-                item.position += new Vector3(0f, item_move, 0f);
+                item.position += new Vector3(0f, move, 0f);
             }
 
             // Statuslinja midtstilles i høyden på gjenstanden.
-            GuiBar rarity = panel.GetComponent<EnchantingTableUIPanelBase>()?.ProgressBar;
-            if (rarity != null && rarity.transform is RectTransform bar)
+            GuiBar progressBar = panel.GetComponent<EnchantingTableUIPanelBase>()?.ProgressBar;
+            if (progressBar != null && progressBar.transform is RectTransform bar)
             {
                 Vector3[] c = Corners(item);
                 Vector3[] b = Corners(bar);
-                float middle_gap = (c[0].y + c[2].y) * 0.5f - (b[0].y + b[2].y) * 0.5f;
-                if (Mathf.Abs(middle_gap) > 0.5f)
+                float middleGap = (c[0].y + c[2].y) * 0.5f - (b[0].y + b[2].y) * 0.5f;
+                if (Mathf.Abs(middleGap) > 0.5f)
                 {
                     Keep(bar);
-                    bar.position += new Vector3(0f, middle_gap, 0f);
+                    bar.position += new Vector3(0f, middleGap, 0f);
                 }
             }
 
             // Sacrifice-knappen, og Bonus-feltet med den, flyttes ned under gjenstanden.
-            item_move = Corners(item)[0].y - spare - Corners(anvend)[2].y;
+            move = Corners(item)[0].y - spare - Corners(sacrificeButton)[2].y;
             // Nothing overlaps, so the Sacrifice button and Bonus stay where they are.
-            if (item_move >= -0.5f) return;
+            if (move >= -0.5f) return;
 
-            Keep(anvend);
-            anvend.position += new Vector3(0f, item_move, 0f);
+            Keep(sacrificeButton);
+            sacrificeButton.position += new Vector3(0f, move, 0f);
 
-            if (search == null) return;
+            if (bonus == null) return;
 
             // Bonus moves by the same amount, keeping its place relative to the button.
-            Keep(search);
-            search.position += new Vector3(0f, item_move, 0f);
+            Keep(bonus);
+            bonus.position += new Vector3(0f, move, 0f);
         }
 
         private static void Name(RectTransform tab)
@@ -448,8 +448,8 @@ namespace EnchantingLayout
 
             // Teksten som allerede står på knappen skjules.
             List<TMP_Text> texts = tab.GetComponentsInChildren<TMP_Text>(true).Where(t => t.name != LabelName).ToList();
-            List<Graphic> texts_old = texts.Cast<Graphic>().Concat(tab.GetComponentsInChildren<Text>(true)).ToList();
-            foreach (Graphic t in texts_old)
+            List<Graphic> graphics = texts.Cast<Graphic>().Concat(tab.GetComponentsInChildren<Text>(true)).ToList();
+            foreach (Graphic t in graphics)
             {
                 if (t.gameObject == tab.gameObject) continue;
                 // This is true only when a label already exists and the text lies under it, so the
