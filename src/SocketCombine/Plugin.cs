@@ -76,7 +76,7 @@ namespace SocketCombine
         /// </summary>
         sealed class Cost
         {
-            public string Prefab, Name;
+            public string Token, Name;
             public Sprite Icon;
             public int Need, Have;
         }
@@ -238,12 +238,12 @@ namespace SocketCombine
                 _button.transform.SetAsLastSibling();
             else
             {
-                var myC = Corners(pageRect);
-                var lastC = Corners((RectTransform)frameTab.transform);
+                var pageC = Corners(pageRect);
+                var firstC = Corners((RectTransform)frameTab.transform);
                 // The new tab's centre goes as far past the page's right edge as the first tab's
                 // centre stands before the page's left edge. With the page from 100 to 700 and the
                 // first tab's centre at 60, rowTo is 700 + 40 = 740.
-                float rowTo = myC[2].x + (myC[0].x - (lastC[0].x + lastC[2].x) * 0.5f);
+                float rowTo = pageC[2].x + (pageC[0].x - (firstC[0].x + firstC[2].x) * 0.5f);
 
                 // The copy starts on the first tab so that its height matches, and is then moved
                 // along x only.
@@ -256,7 +256,7 @@ namespace SocketCombine
 
             Icon(_button);
 
-            var tabButton = _button.GetComponent<UnityEngine.UI.Button>();
+            var tabButton = _button.GetComponent<Button>();
             // A new click event replaces the copied listeners, so the click does not also act as
             // the copied tab.
             tabButton.onClick = new Button.ButtonClickedEvent();
@@ -374,7 +374,7 @@ namespace SocketCombine
 
             var sprite = prefab != null ? prefab.GetComponent<ItemDrop>()?.m_itemData.GetIcon() : null;
 
-            var target = button.GetComponent<UnityEngine.UI.Button>()?.targetGraphic;
+            var target = button.GetComponent<Button>()?.targetGraphic;
 
             // The tab's parts are logged, with their sprites' names.
             _log.LogInfo("Combine tab parts: " + string.Join(", ", button.GetComponentsInChildren<Transform>(true).Select(t =>
@@ -507,7 +507,7 @@ namespace SocketCombine
                     return (magic.SocketCount < Cap(magic) && all.Any(o => Twins(i, o)))
                         || (_keep != null && Twins(_keep, i));
                 })
-                .OrderByDescending(i => (int)Magic(i).Rarity)
+                .OrderByDescending(i => Magic(i).Rarity)
                 .ThenBy(i => Localization.instance.Localize(i.m_shared.m_name))
                 .ThenByDescending(i => Magic(i).SocketCount)
                 .ToList();
@@ -545,14 +545,14 @@ namespace SocketCombine
             // it.
             if (item == null) return; // a material that does not exist is left out
 
-            string kind = item.m_itemData.m_shared.m_name;
+            string token = item.m_itemData.m_shared.m_name;
             list.Add(new Cost
             {
-                Prefab = kind,
-                Name = Localization.instance.Localize(kind),
+                Token = token,
+                Name = Localization.instance.Localize(token),
                 Icon = item.m_itemData.GetIcon(),
                 Need = amount,
-                Have = InventoryManagement.Instance.CountItem(kind)
+                Have = InventoryManagement.Instance.CountItem(token)
             });
         }
 
@@ -620,8 +620,8 @@ namespace SocketCombine
             {
                 // Only a twin that is not worn and holds no shards is picked at once. Two or more
                 // such twins leave the choice to the player.
-                var twin = candidates.Where(i => Twins(_keep, i) && CannotGive(i) == null).ToList();
-                if (twin.Count == 1) _give = twin[0];
+                var twins = candidates.Where(i => Twins(_keep, i) && CannotGive(i) == null).ToList();
+                if (twins.Count == 1) _give = twins[0];
             }
 
             if (candidates.Count == 0)
@@ -754,7 +754,7 @@ namespace SocketCombine
         // What is going to happen: the kept item (name, sockets before and after, and what its rarity can
         // have), the twin being given up, the materials (have / need), then the combine button, which only
         // acts when nothing is short.
-        static void Details(RectTransform page, float x, float top, float width, float h)
+        static void Details(RectTransform page, float x, float top, float width, float height)
         {
             float y = top;
 
@@ -842,7 +842,7 @@ namespace SocketCombine
 
             // The button is held up from the page's bottom by 56 units, or by 84 while the warning
             // under it is shown.
-            float buttonY = Mathf.Min(y + 12, h - (_sure ? 84f : 56f));
+            float buttonY = Mathf.Min(y + 12, height - (_sure ? 84f : 56f));
 
             var button = Windows.Button(page, _sure ? "Sure?" : "Combine", x, buttonY, 180, 42, () =>
             {
@@ -909,7 +909,7 @@ namespace SocketCombine
 
             // The costs are paid before the twin is removed and the socket is added.
             foreach (var cost in costs)
-                InventoryManagement.Instance.RemoveItem(cost.Prefab, cost.Need);
+                InventoryManagement.Instance.RemoveItem(cost.Token, cost.Need);
 
             string keptName = Localization.instance.Localize(_keep.m_shared.m_name);
             inventory.RemoveItem(_give);
@@ -924,9 +924,9 @@ namespace SocketCombine
 
             _log.LogInfo(string.Format("Combined two {0} ({1}, gave up one with {2}): it has {3} sockets now; " +
                 "paid ", keptName, magic.Rarity, Magic(_give)?.SocketCount ?? 0, magic.SocketCount)
-                + string.Join(", ", costs.Select(c => c.Need + " " + c.Prefab)));
+                + string.Join(", ", costs.Select(c => c.Need + " " + c.Token)));
 
-            ((Humanoid)player).Message(MessageHud.MessageType.Center,
+            player.Message(MessageHud.MessageType.Center,
                 string.Format("{0}: {1} shard sockets", keptName, magic.SocketCount));
 
             var table = EnchantingTableUI.instance;
