@@ -580,7 +580,7 @@ namespace SetScanner
 
         /// <summary>Spaces an ID like BogwitcherMain into Bogwitcher Main, for when no name is known.</summary>
         private static string Spaced(string id)
-            => System.Text.RegularExpressions.Regex.Replace(id, "(?<=[a-z])(?=[A-Z])", " ");
+            => Regex.Replace(id, "(?<=[a-z])(?=[A-Z])", " ");
 
         /// <summary>The English text of a token out of Epic Loot, null if it has none.</summary>
         private static string? English(string? token)
@@ -845,7 +845,7 @@ namespace SetScanner
 
         #region The enchantments tab
 
-        private static float DrawEnchantments(FentetorShared.Windows.Window window)
+        private static float DrawEnchantments(UiPanel window)
         {
             var types = Enchantments(_all);
             float width = window.RowWidth;
@@ -929,7 +929,7 @@ namespace SetScanner
             return y;
         }
 
-        private static void DrawEnchantRow(FentetorShared.Windows.Window window, EnchantRow row, float y, int index)
+        private static void DrawEnchantRow(UiPanel window, EnchantRow row, float y, int index)
         {
             float width = window.RowWidth;
             var node = Windows.Rect("Enchant", window.Content);
@@ -968,7 +968,7 @@ namespace SetScanner
         }
 
         /// <summary>One item carrying a chosen enchantment and the item's roll on that enchantment.</summary>
-        private static void DrawHit(FentetorShared.Windows.Window window, MagicItemEffectDefinition? definition, Hit hit, float y, int index)
+        private static void DrawHit(UiPanel window, MagicItemEffectDefinition? definition, Hit hit, float y, int index)
         {
             float width = window.RowWidth;
             var copy = hit.Copy;
@@ -1027,8 +1027,8 @@ namespace SetScanner
             Windows.Place(star.rectTransform, Gap - 8f, 0f, 40f, HeaderHeight);
             // Made a raycast target so the star text itself receives the click.
             star.raycastTarget = true;
-            var starButton = star.gameObject.AddComponent<UnityEngine.UI.Button>();
-            starButton.transition = UnityEngine.UI.Selectable.Transition.None;
+            var starButton = star.gameObject.AddComponent<Button>();
+            starButton.transition = Selectable.Transition.None;
             string setID = found.Set.ID;
             starButton.onClick.AddListener(() => ToggleFavourite(setID));
 
@@ -1124,12 +1124,12 @@ namespace SetScanner
                     int count = Math.Max(1, bonus.Count);
                     // Active needs enough pieces worn; found needs enough pieces owned.
                     bool active = worn.Count >= count;
-                    bool found2 = owned.Count >= count;
+                    bool enoughFound = owned.Count >= count;
                     // The count-th highest rarity is the weakest of the best pieces that reach the
                     // bonus. Worn Legendary, Epic and Rare with a 2-piece bonus give Epic. With
                     // too few pieces, the set's possible rarities are described instead.
                     var marks = active ? new List<ItemRarity> { worn[count - 1] }
-                              : found2 ? new List<ItemRarity> { owned[count - 1] }
+                              : enoughFound ? new List<ItemRarity> { owned[count - 1] }
                               : potential;
 
                     string text;
@@ -1146,7 +1146,7 @@ namespace SetScanner
                         continue;
                     }
 
-                    var labelColor = active ? Windows.Gold : found2 ? Windows.Body : Windows.Dim;
+                    var labelColor = active ? Windows.Gold : enoughFound ? Windows.Body : Windows.Dim;
                     var node = Windows.Rect("Bonus", window.Content);
                     var effect = Windows.Text(node, text, 18f, labelColor, TextAlignmentOptions.TopLeft);
                     effect.textWrappingMode = TextWrappingModes.Normal;
@@ -1160,10 +1160,10 @@ namespace SetScanner
                     Windows.Place(Windows.Text(node, $"{count} pieces", 18f, labelColor, TextAlignmentOptions.TopLeft)
                         .rectTransform, 30f, 6f, labelWidth - 30f, 26f);
 
-                    string where = active ? "active" : found2 ? "found" : "";
+                    string where = active ? "active" : enoughFound ? "found" : "";
                     if (where.Length > 0)
                         Windows.Place(Windows.Text(node, where, 17f, labelColor, TextAlignmentOptions.TopRight)
-                            .rectTransform, width - 12f - 90f, 6f, 90f, 26f);
+                            .rectTransform, width - 12f - buttonWidth, 6f, buttonWidth, 26f);
 
                     y += rowHeight;
                 }
