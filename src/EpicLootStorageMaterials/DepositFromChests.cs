@@ -107,8 +107,7 @@ internal static class DepositFromChests
             // The clone copies the main button's click listeners; replacing the event stops a
             // click from also running Deposit All.
             button.onClick = new Button.ButtonClickedEvent();
-            var ui = __instance;
-            button.onClick.AddListener(() => Deposit(ui));
+            button.onClick.AddListener(() => Deposit(__instance));
 
             UpdateButton(__instance);
         }
@@ -191,11 +190,10 @@ internal static class DepositFromChests
 
             // The refund callback keeps the full request, so it can compare what was asked with
             // what the stash applied and pay back the difference.
-            var asked = requested;
             _send!.Invoke(stash, new object[]
             {
                 requested,
-                new Action<Dictionary<string, int>>(applied => _refund!.Invoke(null, new object[] { asked, applied }))
+                new Action<Dictionary<string, int>>(applied => _refund!.Invoke(null, new object[] { requested, applied }))
             });
 
             player.Message(MessageHud.MessageType.TopLeft,

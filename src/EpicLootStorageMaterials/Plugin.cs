@@ -20,9 +20,9 @@ namespace EpicLootStorageMaterials
     [BepInDependency(AssemblyUtils.PluginGuid)]
     public class Plugin : FentetorModule
     {
-        public new const string Guid = "fentetor.valheim.epiclootstoragematerials";
-        public new const string Name = "Fentetor's Epic Loot Storage Materials";
-        public new const string Version = "1.6.1";
+        public const string Guid = "fentetor.valheim.epiclootstoragematerials";
+        public const string Name = "Fentetor's Epic Loot Storage Materials";
+        public const string Version = "1.6.1";
 
         const string EpicLootGuid = "randyknapp.mods.epicloot";
         const string ProviderId = "welravan.nearbychests";

@@ -197,16 +197,16 @@ internal static class SacrificeRarityButtons
                 if (__instance.LevelDisplay != null && __instance.LevelDisplay.activeInHierarchy)
                     buttonBottom = Mathf.Max(buttonBottom, Edge(parent, (RectTransform)__instance.LevelDisplay.transform, glyphs: true, top: true) + 6f);
 
-                var cols = (Rarities.Length + 1) / 2;
-                // cols holds the number of grid rows: (6 + 1) / 2 = 3. Example: 250 units between
+                var rows = (Rarities.Length + 1) / 2;
+                // The grid has (6 + 1) / 2 = 3 rows. Example: 250 units between
                 // the category row and the main button gives (250 - 80 - 20 - 4 - 8) / 3 = 46,
                 // which is clamped to 30. With less room the clamp keeps 22, and the panel then
                 // reaches below buttonBottom.
-                buttonHeight = Mathf.Clamp((categoryBottom - buttonBottom - selectAllOffset - 20f - 4f - (cols - 1) * 4f) / cols, 22f, 30f);
+                buttonHeight = Mathf.Clamp((categoryBottom - buttonBottom - selectAllOffset - 20f - 4f - (rows - 1) * 4f) / rows, 22f, 30f);
                 fontSize = buttonHeight >= 26f ? 16f : 14f;
                 // Must match the height parts used above. At 30 per row with the Include block: 80
                 // + 20 + 4 + 90 + 8 = 202.
-                rect.sizeDelta = new Vector2(width, selectAllOffset + 20f + 4f + cols * buttonHeight + (cols - 1) * 4f);
+                rect.sizeDelta = new Vector2(width, selectAllOffset + 20f + 4f + rows * buttonHeight + (rows - 1) * 4f);
                 // The panel's top sits 8 below the category row.
                 rect.localPosition = new Vector3(topLocal.x, categoryBottom, 0f);
 
@@ -263,8 +263,8 @@ internal static class SacrificeRarityButtons
                     if (child.name.StartsWith("Hint", System.StringComparison.Ordinal)) child.gameObject.SetActive(false);
                 foreach (var gamePad in button.GetComponentsInChildren<UIGamePad>(true))
                     Object.Destroy(gamePad);
-                foreach (var glyph in button.GetComponentsInChildren<SelectableTextColor>(true))
-                    Object.DestroyImmediate(glyph);
+                foreach (var textColor in button.GetComponentsInChildren<SelectableTextColor>(true))
+                    Object.DestroyImmediate(textColor);
                 if (!categoryShown)
                 {
                     // A fixed height in the single-column layout.
@@ -308,10 +308,7 @@ internal static class SacrificeRarityButtons
                 // only Select and never the main action.
                 b.onClick = new Button.ButtonClickedEvent();
                 b.interactable = true;
-                var capturedUi = __instance;
-                // Each listener keeps its own rarity and panel.
-                var captured = rarity;
-                b.onClick.AddListener(() => Select(capturedUi, captured));
+                b.onClick.AddListener(() => Select(__instance, rarity));
             }
 
             // Applies the current mode right away, so the panel starts hidden in Identify mode.
@@ -461,13 +458,13 @@ internal static class SacrificeRarityButtons
     {
         if (glyphs)
         {
-            var value = target.GetComponentInChildren<TMP_Text>();
+            var text = target.GetComponentInChildren<TMP_Text>();
             // Falls back to the rect's corners when there is no active, non-empty text.
-            if (value != null && value.gameObject.activeInHierarchy && !string.IsNullOrEmpty(value.text))
+            if (text != null && text.gameObject.activeInHierarchy && !string.IsNullOrEmpty(text.text))
             {
-                value.ForceMeshUpdate();
-                var bounds = value.textBounds;
-                var point = value.transform.TransformPoint(new Vector3(bounds.center.x, top ? bounds.max.y : bounds.min.y, 0f));
+                text.ForceMeshUpdate();
+                var bounds = text.textBounds;
+                var point = text.transform.TransformPoint(new Vector3(bounds.center.x, top ? bounds.max.y : bounds.min.y, 0f));
                 return parent.InverseTransformPoint(point).y;
             }
         }

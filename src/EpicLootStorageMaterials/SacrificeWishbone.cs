@@ -207,11 +207,7 @@ namespace EpicLootStorageMaterials
 
             // Nearest first, so the nearest table's room is used before farther ones.
             tables.Sort((table, other) =>
-            {
-                Vector3 delta = table.transform.position - origin;
-                float distance = delta.sqrMagnitude;
-                return distance.CompareTo((other.transform.position - origin).sqrMagnitude);
-            });
+                (table.transform.position - origin).sqrMagnitude.CompareTo((other.transform.position - origin).sqrMagnitude));
 
             List<Entry> offered = new List<Entry>();
             foreach (Inventory inventory in sources)
@@ -351,7 +347,7 @@ namespace EpicLootStorageMaterials
             return true;
         }
 
-        internal static void Take(Inventory from, ItemDrop.ItemData item, int amount, List<TableSend.Taken> taken)
+        internal static void Take(Inventory from, ItemDrop.ItemData item, int amount, List<Taken> taken)
         {
             // The clone records exactly the amount taken, because RemoveItem lowers or removes the
             // original stack.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using FentetorCore;
 using EpicLoot;
 using EpicLoot.Crafting;
 using EpicLoot.CraftingV2;
@@ -23,10 +24,10 @@ internal static class ShardDowngrade
 
     private static ConfigEntry<bool> _enabled;
     private static readonly ItemRarity[] Rarities =
-        { ItemRarity.Magic, ItemRarity.Rare, ItemRarity.Epic, ItemRarity.Legendary, ItemRarity.Mythic, ItemRarity.Mythic + 1 };
+        { ItemRarity.Magic, ItemRarity.Rare, ItemRarity.Epic, ItemRarity.Legendary, ItemRarity.Mythic, ItemRarity.Ashen };
     private static ManualLogSource _log;
 
-    internal static void Bind(global::FentetorCore.ModuleConfig config)
+    internal static void Bind(ModuleConfig config)
     {
         _enabled = config.Bind("Convert", "Downgrade shards", true,
             "The Convert tab's Convert list also turns a shard into shards one rarity lower (Rare " +
