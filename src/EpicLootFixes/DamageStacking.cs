@@ -150,7 +150,7 @@ namespace EpicLootFixes
                 else
                 {
                     // Max keeps a higher weight: 2 becomes 4, and 6 stays 6.
-                    def.SelectionWeight = on ? Mathf.Max(loaded.Weight, DamageStacking.ShotWeight) : loaded.Weight;
+                    def.SelectionWeight = on ? Mathf.Max(loaded.Weight, ShotWeight) : loaded.Weight;
                 }
                 // Checked apart from the stacking branch, so the cost setting applies whether
                 // stacking is on or off.

@@ -105,7 +105,7 @@ namespace EpicLootFixes
             {
                 // Keeps the cost at 0 or above when the reductions sum past 100%. For example, 30
                 // with a 0.5 reduction checks for 15.
-                amount *= (float)Math.Max(0, 1 - reduction);
+                amount *= Math.Max(0, 1 - reduction);
             }
         }
 
@@ -141,7 +141,7 @@ namespace EpicLootFixes
                 return;
             }
             // For example, a cost of 35.2 with a 0.526 reduction gives 16.7.
-            var total = cost * (float)Math.Max(0, 1 - reduction);
+            var total = cost * Math.Max(0, 1 - reduction);
             // The total goes right after the closing color tag, on the same line.
             __result = __result.Insert(match.Index + match.Length,
                 string.Format(" ($item_total:<color=#add8e6ff>{0:0.#}</color>)", total));
@@ -295,11 +295,11 @@ namespace EpicLootFixes
                 var mult = (int)_multiplier.Invoke(null, new object[] { chance });
                 // Compared with Epic Loot's maximum so the cap can be marked.
                 var capped = mult >= (int)_maxMultiplier.Invoke(null, null);
-                var rolls = Mathf.RoundToInt((float)_rollsMin.Invoke(null, null));
-                var rollsM = Mathf.RoundToInt((float)_rollsMax.Invoke(null, null));
+                var rollsMin = Mathf.RoundToInt((float)_rollsMin.Invoke(null, null));
+                var rollsMax = Mathf.RoundToInt((float)_rollsMax.Invoke(null, null));
                 __result += string.Format(
                     "\n\n<color=#FFD700>All your Lucky Loot ({0} shards): {1:0.#}% chance of ", count, Mathf.Min(100f, chance)) +
-                    string.Format("{0}x drops{1}, {2}-{3} extra magic rolls</color>", mult, capped ? " (max)" : "", rolls, rollsM);
+                    string.Format("{0}x drops{1}, {2}-{3} extra magic rolls</color>", mult, capped ? " (max)" : "", rollsMin, rollsMax);
             }
             catch
             {

@@ -136,8 +136,7 @@ public class Plugin : FentetorModule {
 				}
 				__result.Add(new KeyValuePair<GameObject, int>(prefab, Mathf.Clamp(amount, 1, 100)));
 				at = __result.Count - 1;
-				// LuckyRange is 100, so multiplying by it turns the fractions into percent.
-				note = $"second chance {chance * LuckyRange:0.#}% x {multiplier} = {roll * LuckyRange:0}%";
+				note = $"second chance {chance * 100f:0.#}% x {multiplier} = {roll * 100f:0}%";
 			}
 			// Clamped to the config's 1..10 range even if the file holds another value.
 			int count = Mathf.Clamp(_luckyTrophyAmount!.Value, 1, 10);
@@ -162,7 +161,7 @@ public class Plugin : FentetorModule {
 		if (info == null || !info.Postfixes.Any(p => p.PatchMethod?.DeclaringType == BossStars)) { return 0f; }
 		// Out-of-range stars use the nearest entry, and the table's percent becomes a fraction: an
 		// entry of 50 gives 0.5.
-		return table[Mathf.Clamp(stars, 0, table.Length - 1)] / LuckyRange;
+		return table[Mathf.Clamp(stars, 0, table.Length - 1)] / 100f;
 	}
 
 	private static readonly Type? SlsConfig = AccessTools.TypeByName("StarLevelSystem.common.ValConfig");
