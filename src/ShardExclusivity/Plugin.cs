@@ -21,13 +21,13 @@ public class Plugin : FentetorModule
 	public const string Name = "Fentetor's Shard Exclusivity";
 	public const string Version = "1.0.3";
 
-	private const string EpicLootGuid = "examplevendor.mods.epicloot";
+	private const string EpicLootGuid = "randyknapp.mods.epicloot";
 
 	private static ConfigEntry<bool> _enabled = null!;
 
 	private static MethodInfo _resolve = null!;
 	private static FieldInfo _exclusive = null!;
-	private static object _runeColor = null!;
+	private static object _noShardType = null!;
 
 	// Count the nested checks caused by shard socketing while leaving normal enchanting and drop loot checks untouched.
 	private static int _shardDepth;
@@ -54,16 +54,16 @@ public class Plugin : FentetorModule
 		var socket = AccessTools.TypeByName("EpicLoot.ShardStones.ShardSocketManager");
 		var requirements = AccessTools.TypeByName("EpicLoot.MagicItemEffectRequirements");
 		// The shard type is looked up under two namespaces, so either location is found.
-		var rune = AccessTools.TypeByName("EpicLoot.ShardStones.ShardType") ?? AccessTools.TypeByName("EpicLoot.ShardType");
+		var shardType = AccessTools.TypeByName("EpicLoot.ShardStones.ShardType") ?? AccessTools.TypeByName("EpicLoot.ShardType");
 		_resolve = socket == null ? null : AccessTools.Method(socket, "ResolveSocketedEffect");
 		_exclusive = requirements == null ? null : AccessTools.Field(requirements, "ExclusiveEffectTypes");
-		_runeColor = rune == null ? null : Enum.Parse(rune, "None");
+		_noShardType = shardType == null ? null : Enum.Parse(shardType, "None");
 
 		var failure = AccessTools.TypeByName("EpicLoot.RequirementFailure");
 		var requirementMethod = requirements == null || failure == null ? null : AccessTools.Method(requirements, "CheckRequirements", new Type[] { typeof(ItemDrop.ItemData), AccessTools.TypeByName("EpicLoot.MagicItem"), failure.MakeByRefType(), typeof(string).MakeByRefType(), typeof(string), typeof(bool), typeof(bool), typeof(bool), typeof(bool) });
 
 		// Without these internals the patches can't work, so leave the game alone and say so.
-		if (_resolve == null || _exclusive == null || _runeColor == null || requirementMethod == null)
+		if (_resolve == null || _exclusive == null || _noShardType == null || requirementMethod == null)
 		{
 			Logger.LogError("Disabled, Epic Loot's shard socket internals were not found.");
 			return;
@@ -88,7 +88,7 @@ public class Plugin : FentetorModule
 		var excludingMethod = AccessTools.Method(requirements, "FindEffectExcluding");
 		if (excludingMethod != null) harmony.Patch(excludingMethod, prefix: Hook("ExcludingPrefix"));
 
-		Logger.LogInfo($"Shardstones ignore effect exclusions when socketed.");
+		Logger.LogInfo("Shardstones ignore effect exclusions when socketed.");
 	}
 
 	private static HarmonyMethod Hook(string name) => new(typeof(Plugin).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic));
@@ -104,7 +104,7 @@ public class Plugin : FentetorModule
 			// The call fills the trailing out slots of args; socketing is only marked when it
 			// resolves and the value in args[3] is not the "None" shard type. If the call throws,
 			// socketing is left unmarked and the normal rules apply.
-			if (!(bool)_resolve.Invoke(null, args) || Equals(args[3], _runeColor)) return;
+			if (!(bool)_resolve.Invoke(null, args) || Equals(args[3], _noShardType)) return;
 		}
 		catch { return; }
 
